@@ -24,10 +24,12 @@ namespace ProcessStudioDesktop {
    info.EnvironmentVariables["HOME"]=home; info.EnvironmentVariables["TMPDIR"]=Path.Combine(home,"tmp");
    using (var process=Process.Start(info)) { var error=process.StandardError.ReadToEndAsync(); output=process.StandardOutput.ReadToEnd()+error.Result; process.WaitForExit(); return process.ExitCode; }
   }
-  /// <summary>Registers the runtime stand-in, then runs setup with args in a fresh HOME.</summary>
-  static string Installed(string args,out int exit,out string output) {
-   var home=Sandbox(); Assert.Equal(0,Run(home,Built+"runtime-bootstrapper.exe","/silent /install",out output));
-   exit=Run(home,Setup,args,out output); return home;
+  /// <summary>Registers the runtime stand-in, then runs setup with args.</summary>
+  static int Installed(string home,string args,out string output) {
+   Assert.Equal(0,Run(home,Built+"runtime-bootstrapper.exe","/silent /install",out output)); return Run(home,Setup,args,out output);
+  }
+  static string Target(string link) {
+   using (var info=Process.Start(new ProcessStartInfo("lnkinfo","\""+link+"\""){UseShellExecute=false,RedirectStandardOutput=true})) return info.StandardOutput.ReadToEnd().Split('\n').Single(line=>line.Contains("Local path")).Split(':')[1].Trim();
   }
   static Dictionary<string,byte[]> Package() {
    using (var zip=new ZipArchive(typeof(DesktopSetup).Assembly.GetManifestResourceStream("payload.zip"))) return zip.Entries.ToDictionary(entry=>entry.Name,entry=>{ using (var data=new MemoryStream()) { entry.Open().CopyTo(data); return data.ToArray(); } });
@@ -65,12 +67,13 @@ namespace ProcessStudioDesktop {
   }
 
   [Fact] public void QuietInstallWritesTheInstallationAndStartsTheApp() {
-   int exit; string output; var home=Installed("--quiet",out exit,out output); var root=Root(home);
-   Assert.Equal(0,exit);
+   var home=Sandbox(); var root=Root(home); var pins=Path.Combine(home,".config/Microsoft/Internet Explorer/Quick Launch/User Pinned/TaskBar"); string output;
+   Directory.CreateDirectory(pins); File.WriteAllText(Path.Combine(pins,"Process Studio.lnk"),"old"); File.WriteAllText(Path.Combine(pins,"Other.lnk"),"other");
+   Assert.Equal(0,Installed(home,"--quiet",out output));
    foreach (var file in Package()) Assert.Equal(file.Value,File.ReadAllBytes(Path.Combine(root,file.Key)));
    Assert.Equal(File.ReadAllBytes(Setup),File.ReadAllBytes(Path.Combine(root,"ProcessStudioDesktopSetup.exe")));
-   var link=Process.Start(new ProcessStartInfo("lnkinfo","\""+Path.Combine(home,"Desktop/Process Studio 앱.lnk")+"\""){UseShellExecute=false,RedirectStandardOutput=true});
-   Assert.Contains("Local path\t\t\t: "+Path.Combine(root,"ProcessStudio.exe")+"\n",link.StandardOutput.ReadToEnd());
+   var app=Path.Combine(root,"ProcessStudio.exe"); Assert.Equal(app,Target(Path.Combine(home,"Desktop/Process Studio 앱.lnk"))); Assert.Equal(app,Target(Path.Combine(pins,"Process Studio.lnk")));
+   Assert.Equal("other",File.ReadAllText(Path.Combine(pins,"Other.lnk")));
    var key=UninstallKey(home);
    Assert.Equal("0.5.3",key["DisplayVersion"]); Assert.Equal(root,key["InstallLocation"]); Assert.Equal("\""+root+"/ProcessStudioDesktopSetup.exe\" --uninstall",key["UninstallString"]);
    Assert.Contains("Process Studio clipboard setup: --setup --quiet --no-open",output); Assert.Contains("Process Studio started",output);
@@ -88,12 +91,13 @@ namespace ProcessStudioDesktop {
   }
 
   [Fact] public void SetupWindowInstallsAndCloses() {
-   int exit; string output; var home=Installed("--no-open",out exit,out output);
-   Assert.Equal(0,exit); Assert.True(File.Exists(Path.Combine(Root(home),"ProcessStudio.exe"))); Assert.DoesNotContain("Process Studio started",output);
+   var home=Sandbox(); string output;
+   Assert.Equal(0,Installed(home,"--no-open",out output)); Assert.True(File.Exists(Path.Combine(Root(home),"ProcessStudio.exe"))); Assert.DoesNotContain("Process Studio started",output);
   }
 
   [Fact] public void UninstallRemovesTheInstalledFilesAndKey() {
-   int exit; string output; var home=Installed("--quiet --no-open",out exit,out output); var root=Root(home);
+   var home=Sandbox(); var root=Root(home); string output;
+   Assert.Equal(0,Installed(home,"--quiet --no-open",out output));
    File.Delete(Path.Combine(home,"Desktop/Process Studio 앱.lnk")); File.Delete(Path.Combine(home,"Process Studio/Process Studio.lnk"));
    // Mono checks the relative name as it is, then starts it with its backslashes turned into slashes.
    Directory.CreateDirectory(Path.Combine(home,"WindowsPowerShell/v1.0")); foreach (var name in new[]{@"WindowsPowerShell\v1.0\powershell.exe","WindowsPowerShell/v1.0/powershell.exe"}) File.Copy(Built+"powershell.exe",Path.Combine(home,name));
