@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -44,7 +43,7 @@ namespace ProcessStudioDesktop {
    Assert.Equal(0,Run(home,Setup,"--check-package",out output));
    var json=DesktopPolicy.Json.Deserialize<Dictionary<string,object>>(output);
    Assert.Equal(true,json["ok"]); Assert.Equal("0.5.3",json["version"]); Assert.Equal(7,json["files"]); Assert.Equal(Root(home),json["root"]); Assert.Equal(false,json["runtimeInstalled"]);
-   using (var sha=SHA256.Create()) Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Built+"runtime-bootstrapper.exe"))).Replace("-",""),(string)json["runtimeSha256"],StringComparer.OrdinalIgnoreCase);
+   Assert.Equal(DesktopPolicy.Sha256(File.ReadAllBytes(Built+"runtime-bootstrapper.exe")),(string)json["runtimeSha256"],StringComparer.OrdinalIgnoreCase);
    Run(home,Built+"runtime-bootstrapper.exe","/silent /install",out output);
    Run(home,Setup,"--check-package",out output); Assert.Contains("\"runtimeInstalled\":true",output);
   }
@@ -56,10 +55,10 @@ namespace ProcessStudioDesktop {
     Tuple.Create("설치 파일 무결성을 확인하지 못했습니다.",manifest,good.ToDictionary(file=>file.Key,file=>file.Key=="ProcessStudio.exe.config"?new byte[]{1}:file.Value)),
     Tuple.Create("필수 설치 파일이 없습니다.",manifest,good.Where(file=>file.Key!="Microsoft.Web.WebView2.WinForms.dll").ToDictionary(file=>file.Key,file=>file.Value)),
     Tuple.Create("설치 버전이 맞지 않습니다.",manifest.Replace("\"0.5.3\"","\"0.5.4\""),good)};
+   var sources=String.Join(" ",Directory.GetFiles(Src,"*.cs").Select(file=>"\""+file+"\""));
    foreach (var item in cases) {
     var home=Sandbox(); File.WriteAllText(Path.Combine(home,"manifest.json"),item.Item2); string output;
     using (var zip=ZipFile.Open(Path.Combine(home,"payload.zip"),ZipArchiveMode.Create)) foreach (var file in item.Item3) using (var entry=zip.CreateEntry(file.Key).Open()) entry.Write(file.Value,0,file.Value.Length);
-    var sources=String.Join(" ",Directory.GetFiles(Src,"*.cs").Select(file=>"\""+file+"\""));
     var compile=Process.Start(new ProcessStartInfo("mcs","-nologo -out:setup.exe -r:System.Web.Extensions -r:System.Windows.Forms -r:System.Drawing -r:System.IO.Compression -resource:manifest.json -resource:payload.zip \"-resource:"+Built+"runtime-bootstrapper.exe,runtime-bootstrapper.exe\" "+sources){UseShellExecute=false,WorkingDirectory=home});
     compile.WaitForExit(); Assert.Equal(0,compile.ExitCode);
     Assert.Equal(1,Run(home,Path.Combine(home,"setup.exe"),"--check-package",out output)); Assert.Equal(item.Item1,output.Trim());
