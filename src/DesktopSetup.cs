@@ -10,6 +10,7 @@
  */
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -21,6 +22,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace ProcessStudioDesktop {
@@ -43,17 +45,17 @@ namespace ProcessStudioDesktop {
   /// get their own copy. The keys used are "version", "files" (a name-to-hash object) and
   /// "runtimeSha256".
   /// </summary>
-  static System.Collections.Generic.Dictionary<string,object> Manifest() {
-   return DesktopPolicy.Json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(Encoding.UTF8.GetString(Resource("manifest.json")));
+  static Dictionary<string,object> Manifest() {
+   return DesktopPolicy.Json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(Resource("manifest.json")));
   }
-  static System.Collections.Generic.Dictionary<string,byte[]> Payload() {
+  static Dictionary<string,byte[]> Payload() {
    // The manifest version must equal the literal 0.5.3, the same string written as DisplayVersion
    // and printed by --check-package, so all three change together.
    var manifest=Manifest(); if (DesktopPolicy.Text(manifest,"version")!="0.5.3") throw new InvalidDataException("설치 버전이 맞지 않습니다.");
-   var expected=manifest["files"] as System.Collections.Generic.Dictionary<string,object>;
+   var expected=manifest["files"] as Dictionary<string,object>;
    // The manifest must list between 7 and 20 files inclusive.
    if (expected==null || expected.Count<7 || expected.Count>20) throw new InvalidDataException("설치 파일 목록을 확인하세요.");
-   var result=new System.Collections.Generic.Dictionary<string,byte[]>(StringComparer.OrdinalIgnoreCase);
+   var result=new Dictionary<string,byte[]>(StringComparer.OrdinalIgnoreCase);
    using (var source=new MemoryStream(Resource("payload.zip")))
    using (var zip=new ZipArchive(source, ZipArchiveMode.Read)) {
     foreach (var entry in zip.Entries) {
@@ -108,12 +110,12 @@ namespace ProcessStudioDesktop {
   /// immediately. An abandoned mutex is owned by the caller after the exception, so it counts as
   /// locked. Callers must ReleaseMutex on the acquiring thread before disposing.
   /// </summary>
-  static System.Threading.Mutex AcquireApplicationGate() {
+  static Mutex AcquireApplicationGate() {
    bool created;
-   var gate=new System.Threading.Mutex(false,@"Local\ProcessStudioDesktop-"+Environment.UserName,out created);
+   var gate=new Mutex(false,@"Local\ProcessStudioDesktop-"+Environment.UserName,out created);
    bool locked;
    try { locked=gate.WaitOne(0); }
-   catch (System.Threading.AbandonedMutexException) { locked=true; }
+   catch (AbandonedMutexException) { locked=true; }
    if (!locked) { gate.Dispose(); throw new InvalidOperationException("실행 중인 Process Studio 앱을 종료한 뒤 설치 프로그램을 다시 실행하세요. 작업 문서는 저장하고 종료해 주세요."); }
    return gate;
   }
@@ -243,7 +245,7 @@ namespace ProcessStudioDesktop {
     // back with BeginInvoke, swallowing errors if the handle is already gone. Success launches the
     // app unless noOpen is set, and any failure shows a dialog. Both paths then close the window,
     // which ends Application.Run.
-    Shown+=async delegate { try { await System.Threading.Tasks.Task.Run(delegate{ Install(delegate(string message){ try{ BeginInvoke((Action)(()=>label.Text=message)); }catch{} }); }); if(!noOpen) Launch(); Close(); } catch(Exception ex){ MessageBox.Show(ex.Message,"Process Studio 설치",MessageBoxButtons.OK,MessageBoxIcon.Exclamation); Close(); } };
+    Shown+=async delegate { try { await Task.Run(delegate{ Install(delegate(string message){ try{ BeginInvoke((Action)(()=>label.Text=message)); }catch{} }); }); if(!noOpen) Launch(); Close(); } catch(Exception ex){ MessageBox.Show(ex.Message,"Process Studio 설치",MessageBoxButtons.OK,MessageBoxIcon.Exclamation); Close(); } };
    }
   }
  }
