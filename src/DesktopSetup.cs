@@ -111,8 +111,7 @@ namespace ProcessStudioDesktop {
   /// locked. Callers must ReleaseMutex on the acquiring thread before disposing.
   /// </summary>
   static Mutex AcquireApplicationGate() {
-   bool created;
-   var gate=new Mutex(false,@"Local\ProcessStudioDesktop-"+Environment.UserName,out created);
+   var gate=new Mutex(false,@"Local\ProcessStudioDesktop-"+Environment.UserName);
    bool locked;
    try { locked=gate.WaitOne(0); }
    catch (AbandonedMutexException) { locked=true; }
@@ -214,7 +213,7 @@ namespace ProcessStudioDesktop {
     finally { gate.ReleaseMutex(); }
    }
   }
-  static void Launch() { var start=new ProcessStartInfo(DesktopPolicy.UnderRoot("ProcessStudio.exe")){UseShellExecute=true};Process.Start(start); }
+  static void Launch() { Process.Start(new ProcessStartInfo(DesktopPolicy.UnderRoot("ProcessStudio.exe")){UseShellExecute=true}); }
   /// <summary>
   /// STAThread is needed by Windows Forms and the WScript.Shell COM calls. --check-package takes
   /// precedence over --uninstall, which takes precedence over --quiet. Failures return 1, with the
@@ -235,9 +234,9 @@ namespace ProcessStudioDesktop {
   /// With the control box hidden, the window offers no close button while Install runs.
   /// </summary>
   sealed class SetupWindow : Form {
-   readonly Label label; readonly bool noOpen;
+   readonly Label label;
    internal SetupWindow(bool noOpen){
-    this.noOpen=noOpen; Text="Process Studio 설치"; StartPosition=FormStartPosition.CenterScreen; ClientSize=new Size(470,145);
+    Text="Process Studio 설치"; StartPosition=FormStartPosition.CenterScreen; ClientSize=new Size(470,145);
     FormBorderStyle=FormBorderStyle.FixedDialog; MaximizeBox=false; MinimizeBox=false; ControlBox=false;
     Icon=Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location); BackColor=Color.White;
     label=new Label{Dock=DockStyle.Fill,Padding=new Padding(18),Text="Process Studio를 설치하고 있습니다.",Font=new Font("Malgun Gothic",11F)}; Controls.Add(label);
