@@ -201,8 +201,8 @@ namespace ProcessStudioDesktop {
      // installed copy is on the list and cannot be deleted while running. It deletes only paths
      // whose parent folder equals the root; the trailing separator is trimmed so that comparison
      // matches GetDirectoryName output. The folder itself is not removed.
-     var script=("$ErrorActionPreference='Stop'; $taskId="+Process.GetCurrentProcess().Id+"; try { Wait-Process -Id $taskId -Timeout 30 -ErrorAction SilentlyContinue } catch {}\n")
-      +"$taskRoot="+QuotePs(Path.GetFullPath(DesktopPolicy.InstallRoot).TrimEnd(Path.DirectorySeparatorChar))+"; $taskFiles=@("+String.Join(",",files.Select(QuotePs))+"); foreach($taskFile in $taskFiles){$taskResolved=[IO.Path]::GetFullPath($taskFile);if([IO.Path]::GetDirectoryName($taskResolved) -eq $taskRoot){if(Test-Path -LiteralPath $taskResolved){Remove-Item -LiteralPath $taskResolved -Force}}}\n";
+     var script=("$ErrorActionPreference='Stop'; $setupId="+Process.GetCurrentProcess().Id+"; try { Wait-Process -Id $setupId -Timeout 30 -ErrorAction SilentlyContinue } catch {}\n")
+      +"$root="+QuotePs(Path.GetFullPath(DesktopPolicy.InstallRoot).TrimEnd(Path.DirectorySeparatorChar))+"; $files=@("+String.Join(",",files.Select(QuotePs))+"); foreach($file in $files){$resolved=[IO.Path]::GetFullPath($file);if([IO.Path]::GetDirectoryName($resolved) -eq $root){if(Test-Path -LiteralPath $resolved){Remove-Item -LiteralPath $resolved -Force}}}\n";
      // -EncodedCommand expects Base64 of UTF-16LE text, hence Encoding.Unicode. This also keeps
      // the paths out of command-line quoting.
      var encoded=Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
