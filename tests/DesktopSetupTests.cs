@@ -44,8 +44,7 @@ namespace ProcessStudioDesktop {
    var json=DesktopPolicy.Json.Deserialize<Dictionary<string,object>>(output);
    Assert.Equal(true,json["ok"]); Assert.Equal("0.5.3",json["version"]); Assert.Equal(7,json["files"]); Assert.Equal(Root(home),json["root"]); Assert.Equal(false,json["runtimeInstalled"]);
    Assert.Equal(DesktopPolicy.Sha256(File.ReadAllBytes(Built+"runtime-bootstrapper.exe")),(string)json["runtimeSha256"],StringComparer.OrdinalIgnoreCase);
-   Run(home,Built+"runtime-bootstrapper.exe","/silent /install",out output);
-   Run(home,Setup,"--check-package",out output); Assert.Contains("\"runtimeInstalled\":true",output);
+   Installed(home,"--check-package",out output); Assert.Contains("\"runtimeInstalled\":true",output);
   }
 
   /// <summary>Each package is built by compiling src/*.cs with mcs against a crafted manifest or zip.</summary>
